@@ -1,0 +1,6 @@
+namespace FileCompare.Core
+{
+    public class FileComparer
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace FileCompare.Infrastructure
+{
+    public class EmptyPlaceholder
+    {
+    }
+}
