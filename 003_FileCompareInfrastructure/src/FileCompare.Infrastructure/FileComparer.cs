@@ -32,7 +32,7 @@ namespace FileCompare.Infrastructure
                     LineNumber2 = i + 1,
                     Text1 = line1,
                     Text2 = line2,
-                    DiffType = isIdentical ? DiffType.Identical : DiffType.Modified
+                    DiffType = isIdentical ? DiffType.Same : DiffType.Diff
                 };
                 if (isIdentical)
                 {

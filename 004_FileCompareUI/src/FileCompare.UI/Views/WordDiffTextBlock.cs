@@ -106,7 +106,7 @@ public partial class WordDiffTextBlock : UserControl
     {
         var run = new Run(text)
         {
-            Foreground = match == WordMatchType.Unique ? Brushes.Green : Brushes.Red
+            Foreground = match == WordMatchType.Same ? Brushes.Green : Brushes.Red
         };
         if (background != null)
         {

@@ -13,6 +13,7 @@ using FileCompare.Core;
 using FileCompare.Infrastructure;
 using FileCompare.UI.Commands;
 using FileCompare.UI.Views;
+using FileCompare.ViewModels;
 using Microsoft.Win32;
 
 namespace FileCompare.UI.ViewModels
@@ -333,7 +334,7 @@ namespace FileCompare.UI.ViewModels
 
                 var data = await Task.Run(() =>
                 {
-                    var comparer = new FileComparer();
+                    var comparer = new FileCompare.Infrastructure.FileComparer();
                     return comparer.Compare(FilePath1, FilePath2);
                 }, cancellationToken);
 
