@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Windows;
 using FileCompare.Controls;
+using FileCompare.Models;
 using FileCompare.ViewModels;
 
 namespace FileCompare
@@ -43,6 +44,15 @@ namespace FileCompare
                     WordDiffTextBlock.ResetGlobalCounter();
                     break;
             }
+        }
+
+        // A cell's DataContextChanged draws it before its Tag, SearchText and ActiveMatchIndex are set:
+        // draw it again once they are in place.
+        private void OnWordCellLoaded(object sender, RoutedEventArgs e)
+        {
+            var cell = (WordDiffTextBlock)sender;
+            if (cell.DataContext is CompareResult row)
+                cell.SetWords(cell.Tag?.ToString() == "File1" ? row.Words1 : row.Words2);
         }
     }
 }
