@@ -779,6 +779,14 @@ var cancellationToken = EnsureToken();
             _currentLoadingFile = string.Empty;
             return;
         }
+        catch (Exception ex)
+        {
+            Results.Clear();
+            IsLoadingVisible = false;
+            LoadingProgressValue = 0;
+            _currentLoadingFile = string.Empty;
+            LogEvent($"Compare failed: {ex.Message}");
+        }
         finally
         {
             _isComparing = false;

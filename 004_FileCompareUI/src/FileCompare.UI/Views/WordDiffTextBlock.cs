@@ -11,7 +11,11 @@ public partial class WordDiffTextBlock : UserControl
 {
     public static readonly DependencyProperty SearchTextProperty =
         DependencyProperty.Register(nameof(SearchText), typeof(string), typeof(WordDiffTextBlock),
-            new PropertyMetadata(string.Empty, (_, __) => { }));
+            new PropertyMetadata(string.Empty, (d, _) =>
+            {
+                var block = (WordDiffTextBlock)d;
+                if (block._lastWords != null) block.SetWords(block._lastWords);
+            }));
 
     public static readonly DependencyProperty ActiveMatchIndexProperty =
         DependencyProperty.Register(nameof(ActiveMatchIndex), typeof(int), typeof(WordDiffTextBlock),

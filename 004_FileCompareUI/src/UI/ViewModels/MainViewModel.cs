@@ -423,6 +423,14 @@ namespace FileCompare.UI.ViewModels
                 LoadingProgressValue = 0;
                 _currentLoadingFile = string.Empty;
             }
+            catch (Exception ex)
+            {
+                Results.Clear();
+                IsLoadingVisible = false;
+                LoadingProgressValue = 0;
+                _currentLoadingFile = string.Empty;
+                LogEvent($"Compare failed: {ex.Message}");
+            }
             finally
             {
                 _isComparing = false;
