@@ -15,9 +15,9 @@ namespace FileCompare.Infrastructure
         }
 
         public bool CanExecute(object? parameter) =>
-            _canExecute == null || _canExecute(parameter!);
+            _canExecute == null || _canExecute(parameter);
 
-        public void Execute(object? parameter) => _execute(parameter!);
+        public void Execute(object? parameter) => _execute(parameter);
 
         public event EventHandler? CanExecuteChanged
         {

@@ -699,14 +699,14 @@ var cancellationToken = EnsureToken();
             IsLoadingVisible = true;
             LoadingProgressValue = 0;
 
-                var tmp = await Task.Run(() =>
+                var compareResults = await Task.Run(() =>
                 {
                     var comparer = new FileComparer();
                     return comparer.Compare(FilePath1, FilePath2, cancellationToken);
                 });
 
                 // If Cancel() fired while the task was running, discard the result
-                if (tmp == null || cancellationToken.IsCancellationRequested)
+                if (compareResults == null || cancellationToken.IsCancellationRequested)
                 {
                     Results.Clear();
                     IsLoadingVisible = false;
@@ -715,14 +715,14 @@ var cancellationToken = EnsureToken();
                     return;
                 }
 
-            Results = new ObservableCollection<CompareResult>(tmp);
+            Results = new ObservableCollection<CompareResult>(compareResults);
 
             LoadingProgressValue = 100;
             IsLoadingVisible = false;
             LoadingProgressValue = 0;
             _currentLoadingFile = string.Empty;
 
-            UpdateSummaryStats(tmp);
+            UpdateSummaryStats(compareResults);
 
             if (hasBothFiles)
             {

@@ -57,11 +57,9 @@ public partial class WordDiffTextBlock : UserControl
     {
         _lastWords = words;
         PART_Text.Inlines.Clear();
-        foreach (var (Word, Match) in words)
+        foreach (var (word, match) in words)
         {
-            var w = Word;
-            var m = Match;
-            AddWord(w, m);
+            AddWord(word, match);
             PART_Text.Inlines.Add(new Run(" "));
         }
     }
